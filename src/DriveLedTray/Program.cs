@@ -1,7 +1,6 @@
 using Microsoft.Win32;
-using MelsaRa.Defrag.Shared;
-using MelsaRa.Defrag.Shared.Configuration;
-using MelsaRa.Defrag.Shared.Support;
+using MelsaRa.Shared.Lib.Defrag.Configuration;
+using MelsaRa.Shared.Lib.Defrag.Support;
 using MelsaRa.Shared.Lib.Base.Localization;
 using MelsaRa.Shared.Lib.Base.Settings;
 using MelsaRa.Shared.Lib.UI.Support;
@@ -209,14 +208,14 @@ namespace DriveLedTray
             // Named events signal the running instance; ManualReset keeps the event set until it
             // is reset. The handle is not closed, and the event is released when this process
             // exits.
-            EventWaitHandle wh = new(false, EventResetMode.ManualReset, @"OODLED_SHOW");
+            EventWaitHandle wh = new(false, EventResetMode.ManualReset, @"BRAVOTIA_SHOW");
             wh.Set();
             return 0;
         }
 
         private static int HideDriveLED()
         {
-            EventWaitHandle wh = new(false, EventResetMode.ManualReset, @"OODLED_HIDE");
+            EventWaitHandle wh = new(false, EventResetMode.ManualReset, @"BRAVOTIA_HIDE");
             wh.Set();
             return 0;
         }

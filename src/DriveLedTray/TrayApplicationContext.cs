@@ -1,8 +1,8 @@
 using Microsoft.Win32;
 using MelsaRa.Defrag.Client;
-using MelsaRa.Defrag.Shared.Support;
+using MelsaRa.Shared.Lib.Defrag.Support;
 using MelsaRa.Shared.Lib.Base.Support;
-using MelsaRa.Shared.Lib.Logic;
+using MelsaRa.Defrag.Lib.Logic;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -41,7 +41,7 @@ namespace DriveLedTray
         private ToolStripItem? stopDriveLedItem = null;
         private Font? startDefragFont = null;
 
-        public List<MelsaRa.Shared.Lib.Logic.DefragDrive> DefragDriveList = new List<MelsaRa.Shared.Lib.Logic.DefragDrive>();
+        public List<DefragDrive> DefragDriveList = new List<DefragDrive>();
         private TrayStatus? trayStatus = null;
 
         public TrayApplicationContext()
@@ -444,8 +444,8 @@ namespace DriveLedTray
 
         private void OnNotifyRunningInfo(object sender, MelsaRa.Defrag.Client.Drive drv, bool IsFirstCall)
         {
-            if (MelsaRa.Defrag.Shared.Logic.Helper.AmIPE())
-                if (drv.msgDrive.cDosDriveLetter.Equals('X') || MelsaRa.Defrag.Shared.Logic.Helper.IsHiddenSystemPartition(drv.msgDrive))
+            if (MelsaRa.Shared.Lib.Defrag.Helper.AmIPE())
+                if (drv.msgDrive.cDosDriveLetter.Equals('X') || MelsaRa.Shared.Lib.Defrag.Helper.IsHiddenSystemPartition(drv.msgDrive))
                     return;
 
             runningInfoQueue.Enqueue(drv);

@@ -1,9 +1,10 @@
-using OOD.V23_0.DefragSocketClient;
+using MelsaRa.Defrag.Client;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Drive = OOD.V23_0.DefragSocketClient.Drive;
+using Drive = MelsaRa.Defrag.Client.Drive;
+using SharedResources = MelsaRa.Defrag.Shared.Properties.Resources;
 
-namespace DriveLedTray
+namespace MelsaRa.Defrag.Lib.Logic
 {
     /// <summary>
     /// Wraps one service-side drive record for display and reports changes through
@@ -55,7 +56,7 @@ namespace DriveLedTray
             {
                 _srcDrive = drv;
                 // A finished job clears both texts, so the display shows nothing for idle drives.
-                if (drv.defragStatus == DefragStatus.COMPLETE)
+                if (drv.defragStatus == DefragStatus.DEFRAGSTATUS_Idle)
                 {
                     CurrentAction = "";
                     Status = "";
@@ -66,73 +67,64 @@ namespace DriveLedTray
                     Status = PercentDoneText + "%";
                     switch (drv.defragStatus)
                     {
-                        case DefragStatus.COMPLETE:
+                        case DefragStatus.DEFRAGSTATUS_Idle:
                             CurrentAction = "";
                             break;
-                        case DefragStatus.ANALYSE:
+                        case DefragStatus.DEFRAGSTATUS_Analysis:
                             CurrentAction = "Analyse";
                             break;
-                        case DefragStatus.MANUAL:
-                            CurrentAction = "Manuelle Defragmentierung";
-                            break;
-                        case DefragStatus.MONITOR:
+                        case DefragStatus.DEFRAGSTATUS_BackgroundOptimizing:
                             CurrentAction = "Hintergrundüberwachung aktiv";
                             // Background monitoring has no meaningful progress, so its percentage
                             // is blanked.
                             Status = "";
                             break;
-                        case DefragStatus.FAST:
+                        case DefragStatus.DEFRAGSTATUS_AOFastOptimizing:
                             CurrentAction = "Automatische Defragmentierung (Schnell)";
                             break;
-                        case DefragStatus.THOROUGH:
+                        case DefragStatus.DEFRAGSTATUS_AODeepOptimizing:
                             CurrentAction = "Automatische Defragmentierung (Gründlich)";
                             break;
-                        case DefragStatus.COMPLETE_A:
+                        case DefragStatus.DEFRAGSTATUS_DefragAccess:
                             CurrentAction = "COMPLETE/Access";
                             break;
-                        case DefragStatus.COMPLETE_N:
+                        case DefragStatus.DEFRAGSTATUS_DefragName:
                             CurrentAction = "COMPLETE/Name";
                             break;
-                        case DefragStatus.COMPLETE_W:
+                        case DefragStatus.DEFRAGSTATUS_DefragModified:
                             CurrentAction = "COMPLETE/Modified";
                             break;
-                        case DefragStatus.STEALTH:
+                        case DefragStatus.DEFRAGSTATUS_Stealth:
                             CurrentAction = "STEALTH";
                             break;
-                        case DefragStatus.SPACE:
+                        case DefragStatus.DEFRAGSTATUS_Consolidation:
                             CurrentAction = "SPACE";
                             break;
-                        case DefragStatus.OPTIMIZE:
+                        case DefragStatus.DEFRAGSTATUS_Optimizing:
                             CurrentAction = "OPTIMIZE";
                             break;
-                        case DefragStatus.OPTIMIZE_SPACE:
+                        case DefragStatus.DEFRAGSTATUS_OptimizeQuick:
                             CurrentAction = "OPTIMIZE/Quick";
                             break;
-                        case DefragStatus.OPTIMIZE_COMPLETE:
+                        case DefragStatus.DEFRAGSTATUS_OptimizeComplete:
                             CurrentAction = "OPTIMIZE/Complete";
                             break;
-                        case DefragStatus.CHKDSK:
+                        case DefragStatus.DEFRAGSTATUS_APP_ACTION_CHKDSK:
                             CurrentAction = "CHKDSK";
                             break;
-                        case DefragStatus.TRIM:
+                        case DefragStatus.DEFRAGSTATUS_APP_ACTION_TRIM:
                             CurrentAction = "SSD-TRIM";
                             break;
-                        case DefragStatus.FREESPACE_CONSOLIDATION:
-                            CurrentAction = "Freespace";
-                            break;
-                        case DefragStatus.THIN_PROVISIONING:
-                            CurrentAction = "Thin Provisioning";
-                            break;
-                        case DefragStatus.DiskCleaner:
+                        case DefragStatus.DEFRAGSTATUS_APP_ACTION_DC:
                             CurrentAction = "DiskCleaner";
                             break;
-                        case DefragStatus.SOLID_COMPLETE_1:
+                        case DefragStatus.DEFRAGSTATUS_Solid_Phase1:
                             CurrentAction = "SOLID/Complete 1/2";
                             break;
-                        case DefragStatus.SOLID_COMPLETE_2:
-                            CurrentAction = "SOLID/Complete 1/2";
+                        case DefragStatus.DEFRAGSTATUS_Solid_Phase2:
+                            CurrentAction = "SOLID/Complete 2/2";
                             break;
-                        case DefragStatus.SOLID_SPACE:
+                        case DefragStatus.DEFRAGSTATUS_Solid_Quick:
                             CurrentAction = "SOLID/Quick";
                             break;
                         default:
@@ -195,6 +187,82 @@ namespace DriveLedTray
             if (other!.Equals(this))
                 return 0;
             return -1;
+        }
+
+        /// <summary>
+        /// Compares with a client drive record the same way: 0 for the same serial number, else -1.
+        /// </summary>
+        public int CompareTo(Drive other)
+        {
+            return other.msgDrive.dwVolumeSerialNumber == SerialNumber ? 0 : -1;
+        }
+
+        /// <summary>
+        /// Called when the drive leaves the list: drops every PropertyChanged subscriber.
+        /// </summary>
+        public void Detach()
+        {
+            lock (UpdateLock)
+            {
+                PropertyChanged = null;
+            }
+        }
+
+        /// <summary>
+        /// True while an action runs on the drive or waits in the agent's queue; a paused action
+        /// still counts as running.
+        /// </summary>
+        public bool IsActionRunning => _srcDrive.driveState.State != DriveState.RunState.Ready;
+        public bool IsActionQueued => _srcDrive.driveState.State == DriveState.RunState.Queued;
+        public bool IsPaused => _srcDrive.driveState.Paused;
+        public bool IsBackgroundMonitoring => ActionStatus == DefragStatus.DEFRAGSTATUS_BackgroundOptimizing;
+        public DefragStatus ActionStatus => _srcDrive.defragStatus;
+        public int PercentDone => _srcDrive.msgRunningInfo.bPercentDone;
+        public bool HasDriveLetter => char.IsLetter(_srcDrive.msgDrive.cDosDriveLetter);
+        public string DriveLetterWithColon => DriveLetter + ":";
+
+        /// <summary>
+        /// "System (C:)" for a drive with a letter; a drive without one shows its volume name, or
+        /// its serial number when it has no name either.
+        /// </summary>
+        public string DisplayName
+        {
+            get
+            {
+                string name = string.IsNullOrEmpty(VolumeName) ? SerialNumber.ToString("X8") : VolumeName;
+                return HasDriveLetter ? $"{name} ({DriveLetterWithColon})" : name;
+            }
+        }
+
+        /// <summary>
+        /// The display text of an agent status, from the shared resources.
+        /// </summary>
+        public static string ActionName(DefragStatus status)
+        {
+            return status switch
+            {
+                DefragStatus.DEFRAGSTATUS_Analysis => SharedResources.Status_Analysis,
+                DefragStatus.DEFRAGSTATUS_BackgroundOptimizing => SharedResources.Status_BackgroundOptimizing,
+                DefragStatus.DEFRAGSTATUS_AOFastOptimizing => SharedResources.Status_AOFastOptimizing,
+                DefragStatus.DEFRAGSTATUS_AODeepOptimizing => SharedResources.Status_AODeepOptimizing,
+                DefragStatus.DEFRAGSTATUS_DefragAccess => SharedResources.DefragMethod_COMPLETE_Access,
+                DefragStatus.DEFRAGSTATUS_DefragName => SharedResources.DefragMethod_COMPLETE_Name,
+                DefragStatus.DEFRAGSTATUS_DefragModified => SharedResources.DefragMethod_COMPLETE_Modified,
+                DefragStatus.DEFRAGSTATUS_Stealth => SharedResources.DefragMethod_STEALTH,
+                DefragStatus.DEFRAGSTATUS_Consolidation => SharedResources.DefragMethod_SPACE,
+                DefragStatus.DEFRAGSTATUS_Optimizing => SharedResources.DefragMethod_OPTIMIZE,
+                DefragStatus.DEFRAGSTATUS_OptimizeQuick => SharedResources.DefragMethod_OPTIMIZE_Quick,
+                DefragStatus.DEFRAGSTATUS_OptimizeComplete => SharedResources.DefragMethod_OPTIMIZE_Complete,
+                DefragStatus.DEFRAGSTATUS_APP_ACTION => SharedResources.Status_AppAction,
+                DefragStatus.DEFRAGSTATUS_APP_ACTION_CHKDSK => SharedResources.Tools_CheckDisk,
+                DefragStatus.DEFRAGSTATUS_APP_ACTION_TRIM => SharedResources.Tools_SSDTRIM,
+                DefragStatus.DEFRAGSTATUS_APP_ACTION_DC => SharedResources.Tools_DiskCleaner,
+                DefragStatus.DEFRAGSTATUS_Solid_Phase1 => SharedResources.DefragMethod_SOLID_Phase1,
+                DefragStatus.DEFRAGSTATUS_Solid_Phase2 => SharedResources.DefragMethod_SOLID_Phase2,
+                DefragStatus.DEFRAGSTATUS_Solid_Quick => SharedResources.DefragMethod_SOLID_Quick,
+                DefragStatus.Scheduled => SharedResources.Status_Scheduled,
+                _ => SharedResources.Status_Idle,
+            };
         }
     }
 }
