@@ -3,7 +3,7 @@
 // src/MelsaRa/Defrag/Client/Client.cs) on a loopback port, for the drives listed in a file, and
 // runs the actions it is sent without touching any disk: one action at a time, the others queued,
 // the running one's percent rising over time until the drive is idle again; PAUSE toggles, STOP
-// ends an action.
+// ends an action. While idle, it reports every drive once a second.
 //
 // Usage: mono Agent.exe <drives file> [port] [seconds an action takes]
 using System;
@@ -56,6 +56,7 @@ namespace Agent
         private readonly double secondsPerAction;
         private readonly TcpListener listener;
         private Timer? timer;
+        private int idleTicks;
 
         public AgentServer(string drivesFile, int port, double secondsPerAction)
         {
@@ -208,6 +209,9 @@ namespace Agent
             lock (stateLock)
             {
                 AgentDrive? running = queue.FirstOrDefault();
+                // While idle, the agent reports every drive once a second.
+                if (running is null && ++idleTicks % (1000 / TickMs) == 0)
+                    drives.ForEach(drive => Send(drive.InfoLine()));
                 if (running is null || running.Paused)
                     return;
                 running.Percent += 100.0 * TickMs / 1000 / secondsPerAction;

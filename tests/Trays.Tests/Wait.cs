@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Windows.Forms;
 using Agent;
 
 namespace Trays.Tests
@@ -11,7 +10,7 @@ namespace Trays.Tests
     internal static class Wait
     {
         /// <summary>
-        /// Polls the condition for up to the given time, pumping window messages meanwhile.
+        /// Polls the condition for up to the given time.
         /// </summary>
         public static bool Until(Func<bool> condition, int milliseconds = 5000)
         {
@@ -20,7 +19,6 @@ namespace Trays.Tests
             {
                 if (watch.ElapsedMilliseconds > milliseconds)
                     return false;
-                Application.DoEvents();
                 Thread.Sleep(20);
             }
             return true;

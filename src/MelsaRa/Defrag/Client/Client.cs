@@ -127,7 +127,6 @@ namespace MelsaRa.Defrag.Client
 
                     lock (_lock)
                     {
-                        _driveList = null;
                         receivedDrives.Clear();
                         reportedDrives.Clear();
                         initSequenceCompleted = false;
@@ -307,11 +306,12 @@ namespace MelsaRa.Defrag.Client
                 if (received.Count != count)
                     throw new InvalidDataException($"{count} drives announced, {received.Count} received");
 
-                // A drive the client knows keeps its object; only its description is replaced.
+                // A drive the client knows, also from an earlier connection, keeps its object;
+                // only its description is replaced.
                 List<Drive> drives = received.Select(drv =>
                 {
                     Drive? known = _driveList?.Find(drv.DriveIndex);
-                    if (known is null)
+                    if (known is null || known.msgDrive.dwVolumeSerialNumber != drv.msgDrive.dwVolumeSerialNumber)
                         return drv;
                     known.msgDrive = drv.msgDrive;
                     return known;
