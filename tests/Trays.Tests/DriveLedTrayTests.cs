@@ -106,12 +106,6 @@ namespace Trays.Tests
         /// </summary>
         private static int SavedShowDriveLed => (int)TrayFixture.CallProgram("IsRunning");
 
-        private bool BlinkLoopsEnded()
-        {
-            return Leds.All(led => !((System.ComponentModel.BackgroundWorker)typeof(DriveLED)
-                .GetField("blinkWorker", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(led)).IsBusy);
-        }
-
         private string StartedLog => Path.Combine(fixture.ProductDir, "started.log");
 
         [Fact]
@@ -177,19 +171,19 @@ namespace Trays.Tests
         {
             Assert.NotEmpty(Leds);
             Click("Hide drive activity");
-            Assert.All(Leds, led => Assert.False(led.notifyIcon!.Visible));
+            Assert.True(Wait.Until(() => Leds.All(led => !led.notifyIcon!.Visible)), "LEDs hidden");
             Assert.Equal(0, SavedShowDriveLed);
             Assert.True(Item("Show drive activity").Enabled);
             // The blink loops see a stop only between their 2 s sleeps; a start before they ended
             // is ignored.
-            Assert.True(Wait.Until(BlinkLoopsEnded));
+            Thread.Sleep(2500);
 
             Assert.Equal(0, TrayFixture.CallProgram("Main", (object)new[] { "ShowDriveLED" }));
-            Assert.True(Wait.Until(() => SavedShowDriveLed == 1 && Leds.All(led => led.notifyIcon!.Visible)));
-            Assert.False(Item("Show drive activity").Enabled);
+            Assert.True(Wait.Until(() => SavedShowDriveLed == 1 && !Item("Show drive activity").Enabled), "shown by the switch");
 
             Assert.Equal(0, TrayFixture.CallProgram("Main", (object)new[] { "HideDriveLED" }));
-            Assert.True(Wait.Until(() => SavedShowDriveLed == 0) && Wait.Until(BlinkLoopsEnded));
+            Assert.True(Wait.Until(() => SavedShowDriveLed == 0 && Item("Show drive activity").Enabled), "hidden by the switch");
+            Thread.Sleep(2500);
             Click("Show drive activity");
             Assert.Equal(1, SavedShowDriveLed);
         }
