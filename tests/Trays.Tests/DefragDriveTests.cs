@@ -1,0 +1,114 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+using MelsaRa.Defrag.Client;
+using MelsaRa.Defrag.Lib.Logic;
+using Xunit;
+
+namespace Trays.Tests
+{
+    public class DefragDriveTests
+    {
+        public DefragDriveTests()
+        {
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
+        }
+
+        private static Drive NewDrive(uint serial = 7, char letter = 'C', ulong clusters = 1000000, ulong free = 250000)
+        {
+            Drive drv = new Drive();
+            drv.msgDrive.dwVolumeSerialNumber = serial;
+            drv.msgDrive.cDosDriveLetter = letter;
+            drv.msgDrive.VolumeName = "System";
+            drv.msgDrive.ullTotalNumberOfClusters = clusters;
+            drv.msgDrive.ullNumberOfFreeClusters = free;
+            drv.msgDrive.dwSectorsPerCluster = 8;
+            drv.msgDrive.dwBytesPerSector = 512;
+            return drv;
+        }
+
+        [Fact]
+        public void Sizes_AreShownInTheLargestBinaryUnitBelow1024()
+        {
+            DefragDrive drive = new DefragDrive(NewDrive());
+            Assert.Equal(4096000000ul, drive.CapacityInBytes);
+            Assert.Equal("3.81 GB", drive.Capacity);
+            Assert.Equal("976.56 MB", drive.Free);
+            Assert.Equal("0.00 Byte", new DefragDrive(NewDrive(clusters: 0)).Capacity);
+            Assert.Equal("Too large", new DefragDrive(NewDrive(clusters: 1ul << 40)).Capacity);
+        }
+
+        [Fact]
+        public void Update_SetsTheActionAndPercentTexts_AndReportsBoth()
+        {
+            Drive drv = NewDrive();
+            DefragDrive drive = new DefragDrive(drv);
+            List<string?> changed = new List<string?>();
+            drive.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+            drv.defragStatus = DefragStatus.DEFRAGSTATUS_Stealth;
+            drv.msgRunningInfo.bPercentDone = 42;
+            drive.Update(drv);
+            Assert.Equal(("STEALTH", "42%"), (drive.CurrentAction, drive.Status));
+            Assert.Equal(new[] { "CurrentAction", "Status" }, changed);
+
+            drv.defragStatus = DefragStatus.DEFRAGSTATUS_Solid_Phase2;
+            drive.Update(drv);
+            Assert.Equal("SOLID/Complete 2/2", drive.CurrentAction);
+
+            drv.defragStatus = DefragStatus.DEFRAGSTATUS_BackgroundOptimizing;
+            drive.Update(drv);
+            Assert.Equal(("Hintergrundüberwachung aktiv", ""), (drive.CurrentAction, drive.Status));
+
+            drv.defragStatus = DefragStatus.DEFRAGSTATUS_Idle;
+            drive.Update(drv);
+            Assert.Equal(("", ""), (drive.CurrentAction, drive.Status));
+        }
+
+        [Fact]
+        public void Drives_AreTheSameByVolumeSerialNumberAlone()
+        {
+            DefragDrive c = new DefragDrive(NewDrive(serial: 7, letter: 'C'));
+            DefragDrive sameVolume = new DefragDrive(NewDrive(serial: 7, letter: 'E'));
+            Drive other = NewDrive(serial: 8);
+
+            Assert.True(c.Equals(sameVolume));
+            Assert.Equal(0, c.CompareTo(sameVolume));
+            Assert.Equal(-1, c.CompareTo(new DefragDrive(other)));
+            Assert.Equal(0, c.CompareTo(NewDrive(serial: 7, letter: 'F')));
+            Assert.Equal(-1, c.CompareTo(other));
+        }
+
+        [Fact]
+        public void ActionState_TellsRunningQueuedAndPaused()
+        {
+            Drive drv = NewDrive();
+            DefragDrive drive = new DefragDrive(drv);
+            Assert.False(drive.IsActionRunning);
+
+            drv.driveState.State = DriveState.RunState.Queued;
+            Assert.True(drive.IsActionRunning && drive.IsActionQueued);
+
+            drv.driveState.State = DriveState.RunState.Running;
+            drv.driveState.Paused = true;
+            Assert.True(drive.IsActionRunning && drive.IsPaused && !drive.IsActionQueued);
+
+            drv.defragStatus = DefragStatus.DEFRAGSTATUS_BackgroundOptimizing;
+            Assert.True(drive.IsBackgroundMonitoring);
+            Assert.Equal("Background monitoring", DefragDrive.ActionName(drive.ActionStatus));
+            Assert.Equal("Stealth defrag", DefragDrive.ActionName(DefragStatus.DEFRAGSTATUS_Stealth));
+        }
+
+        [Fact]
+        public void DisplayName_UsesTheLetterWhenThereIsOne_ElseTheVolumeNameOrSerial()
+        {
+            Assert.Equal("System (C:)", new DefragDrive(NewDrive()).DisplayName);
+            DefragDrive noLetter = new DefragDrive(NewDrive(serial: 0xBEEF, letter: '\0'));
+            Assert.False(noLetter.HasDriveLetter);
+            Assert.Equal("System", noLetter.DisplayName);
+            noLetter._srcDrive.msgDrive.VolumeName = "";
+            Assert.Equal("0000BEEF", noLetter.DisplayName);
+        }
+    }
+}
