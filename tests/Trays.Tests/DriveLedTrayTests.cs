@@ -38,27 +38,42 @@ namespace Trays.Tests
                 key.SetValue("AgentPorts", "1," + Port);
             }
             ManualResetEvent started = new ManualResetEvent(false);
+            Exception? failure = null;
             UiThread = new Thread(() =>
             {
-                CallProgram("InitLanguage");
-                CallProgram("UpgradeSettingsIfNeeded");
-                invoker = new Control();
-                invoker.CreateControl();
-                Tray = new TrayApplicationContext();
-                started.Set();
-                Application.Run(Tray);
+                try
+                {
+                    CallProgram("InitLanguage");
+                    CallProgram("UpgradeSettingsIfNeeded");
+                    invoker = new Control();
+                    invoker.CreateControl();
+                    Tray = new TrayApplicationContext();
+                    started.Set();
+                    Application.Run(Tray);
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                    started.Set();
+                }
             });
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.IsBackground = true;
             UiThread.Start();
             started.WaitOne();
+            Assert.Null(failure);
             Assert.True(Wait.Until(() => Tray.DefragDriveList.Count == 2));
         }
 
         /// <summary>
         /// Runs the action on the tray's thread, as a click there would.
         /// </summary>
-        public void Ui(Action action) => invoker.Invoke(action);
+        public void Ui(Action action)
+        {
+            IAsyncResult done = invoker.BeginInvoke(action);
+            Assert.True(done.AsyncWaitHandle.WaitOne(30000), "the tray's thread answers");
+            invoker.EndInvoke(done);
+        }
 
         public static object CallProgram(string method, params object[] args)
         {
@@ -68,8 +83,14 @@ namespace Trays.Tests
 
         public void Dispose()
         {
-            if (UiThread.IsAlive)
-                Ui(Tray.Exit);
+            // After the Exit test the loop may have ended already.
+            try
+            {
+                invoker.BeginInvoke(new Action(Tray.Exit));
+            }
+            catch (InvalidOperationException)
+            {
+            }
             UiThread.Join(3000);
             Agent.Stop();
             Registry.LocalMachine.DeleteSubKeyTree(SharedHelper.ProductKey, false);
