@@ -227,7 +227,8 @@ namespace MelsaRa.Defrag.Client
                 }
             }
             tcp.Close();
-            if (lost)
+            // A process that ends closes the connection itself; that is no loss.
+            if (lost && !Environment.HasShutdownStarted)
                 onConnectionLoss?.Invoke(owner);
         }
 
