@@ -10,7 +10,7 @@ namespace MelsaRa.Shared.Lib.Defrag.Configuration.Settings
     /// </summary>
     public class GlobalSettings
     {
-        public static string FileName => Path.Combine(SharedConfig.CommonDataPath, "GlobalSettings.ini");
+        private static string FileName => Path.Combine(SharedConfig.CommonDataPath, "GlobalSettings.ini");
 
         /// <summary>
         /// True when the file sets LogEnabled=1.
