@@ -61,7 +61,9 @@ namespace DriveLedTray
             readPC!.InstanceName = _name + ":";
             writePC!.InstanceName = _name + ":";
             blinkWorker!.WorkerSupportsCancellation = true;
+            blinkWorker.WorkerReportsProgress = true;
             blinkWorker.DoWork += new DoWorkEventHandler(BlinkWorker_DoWork);
+            blinkWorker.ProgressChanged += new ProgressChangedEventHandler(BlinkWorker_ProgressChanged);
         }
 
         public void StartBlinking()
@@ -160,8 +162,9 @@ namespace DriveLedTray
 
         #region drawing
         /// <summary>
-        /// Runs on a thread-pool thread and calls DrawIcon from there. Any exception, including a
-        /// counter for a drive that has gone, silently ends the loop.
+        /// Runs on a thread-pool thread and reports each LED state; BlinkWorker_ProgressChanged draws
+        /// it on the thread that started the worker. Any exception, including a counter for a drive
+        /// that has gone, silently ends the loop.
         /// </summary>
         private void BlinkWorker_DoWork(object? sender, DoWorkEventArgs e)
         {
@@ -173,19 +176,19 @@ namespace DriveLedTray
                     // for the first cycle. Any nonzero value counts as activity.
                     if (readPC?.NextValue() > 0)
                     {
-                        Blink(true, true, false);
+                        blinkWorker?.ReportProgress(0, new bool[] { true, true, false });
                     }
                     else
                     {
-                        Blink(false, true, false);
+                        blinkWorker?.ReportProgress(0, new bool[] { false, true, false });
                     }
                     if (writePC?.NextValue() > 0)
                     {
-                        Blink(true, false, true);
+                        blinkWorker?.ReportProgress(0, new bool[] { true, false, true });
                     }
                     else
                     {
-                        Blink(false, false, true);
+                        blinkWorker?.ReportProgress(0, new bool[] { false, false, true });
                     }
                     // The LEDs refresh every 2 seconds, which is also the cancellation latency.
                     Thread.Sleep(2000);
@@ -193,6 +196,17 @@ namespace DriveLedTray
             }
             catch
             { //do nothing 
+            }
+        }
+
+        /// <summary>
+        /// Draws a reported LED state, unless the blinking was stopped or the LED disposed since.
+        /// </summary>
+        private void BlinkWorker_ProgressChanged(object? sender, ProgressChangedEventArgs e)
+        {
+            if (blinkWorker?.CancellationPending == false && e.UserState is bool[] state)
+            {
+                Blink(state[0], state[1], state[2]);
             }
         }
 

@@ -126,8 +126,7 @@ namespace DriveLedTray
             Process proc = Process.GetCurrentProcess();
             // Counts processes with this executable's name, including this one; when another
             // exists this instance exits with 0.
-            int count = Process.GetProcesses().Where(p =>
-                p.ProcessName == proc.ProcessName).Count();
+            int count = Process.GetProcessesByName(proc.ProcessName).Length;
             if (count > 1)
             {
                 return 0;

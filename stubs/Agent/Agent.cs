@@ -3,7 +3,8 @@
 // src/MelsaRa/Defrag/Client/Client.cs) on a loopback port, for the drives listed in a file, and
 // runs the actions it is sent without touching any disk: one action at a time, the others queued,
 // the running one's percent rising over time until the drive is idle again; PAUSE toggles, STOP
-// ends an action. While idle, it reports every drive once a second.
+// ends an action. While idle, or while the running action is paused, it reports every drive once
+// a second.
 //
 // Usage: mono Agent.exe <drives file> [port] [seconds an action takes]
 using System;
@@ -209,8 +210,8 @@ namespace Agent
             lock (stateLock)
             {
                 AgentDrive? running = queue.FirstOrDefault();
-                // While idle, the agent reports every drive once a second.
-                if (running is null && ++idleTicks % (1000 / TickMs) == 0)
+                // While idle or paused, the agent reports every drive once a second.
+                if ((running is null || running.Paused) && ++idleTicks % (1000 / TickMs) == 0)
                     drives.ForEach(drive => Send(drive.InfoLine()));
                 if (running is null || running.Paused)
                     return;

@@ -165,6 +165,11 @@ namespace Trays.Tests
 
             Click("Pause / resume");
             Assert.True(Wait.Until(() => Drives.All(d => d.driveState.Paused)));
+            // A status window opened during the pause shows the paused action.
+            Click("Show status window");
+            TrayStatus status = Application.OpenForms.OfType<TrayStatus>().Single();
+            Assert.True(Wait.Until(() => status.StatusText == "Stealth defrag"));
+            Click("Show status window");
             Click("Pause / resume");
             Assert.True(Wait.Until(() => Drives.All(d => !d.driveState.Paused)));
 
@@ -262,6 +267,49 @@ namespace Trays.Tests
             Assert.All(leds, led => Assert.Null(led.notifyIcon));
             // Under Mono a second tray thread of one process keeps its message loop after
             // Application.Exit; on the program's only thread the loop ends (see the README).
+        }
+    }
+
+    public class DriveLedTests
+    {
+        /// <summary>
+        /// Holds what is posted to it until the test runs it, as a busy message loop would.
+        /// </summary>
+        private sealed class HeldContext : SynchronizationContext
+        {
+            public readonly List<Action> Posted = new List<Action>();
+
+            public override void Post(SendOrPostCallback d, object? state)
+            {
+                lock (Posted)
+                    Posted.Add(() => d(state));
+            }
+        }
+
+        [Fact]
+        public void Blinking_DrawsOnlyThroughTheContextOfTheThreadThatStartedIt()
+        {
+            SynchronizationContext? previous = SynchronizationContext.Current;
+            DriveLED led = new DriveLED("C");
+            HeldContext context = new HeldContext();
+            try
+            {
+                led.DrawIcon(true);
+                SynchronizationContext.SetSynchronizationContext(context);
+                System.Drawing.Icon drawn = led.notifyIcon!.Icon;
+                led.StartBlinking();
+
+                Assert.True(Wait.Until(() => { lock (context.Posted) return context.Posted.Count >= 2; }), "both LEDs reported");
+                Assert.Same(drawn, led.notifyIcon.Icon);
+                lock (context.Posted)
+                    context.Posted.ForEach(draw => draw());
+                Assert.NotSame(drawn, led.notifyIcon.Icon);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+                led.Dispose();
+            }
         }
     }
 }
