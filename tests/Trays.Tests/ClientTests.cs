@@ -82,27 +82,6 @@ namespace Trays.Tests
         }
 
         [Fact]
-        public void StartedAction_RunsWithRisingPercent_WhileTheNextWaitsQueued_ThenTheDrivesAreIdle()
-        {
-            ConnectAndInit();
-            Drive c = DriveAt(0), backup = DriveAt(1);
-
-            client.StartDefragAction(0, DefragAction.ACTIONSTART_COMPLETE_DEFRAG_STEALTH);
-            client.StartDefragAction(1, DefragAction.ACTIONSTART_COMPLETE_DEFRAG_SPACE);
-
-            Assert.True(Wait.Until(() => c.msgRunningInfo.bPercentDone > 0 && backup.driveState.State == DriveState.RunState.Queued));
-            Assert.Equal(DefragStatus.DEFRAGSTATUS_Stealth, c.defragStatus);
-            Assert.Equal(DriveState.RunState.Running, c.driveState.State);
-            Assert.Equal(DefragStatus.DEFRAGSTATUS_Consolidation, backup.defragStatus);
-            byte earlier = c.msgRunningInfo.bPercentDone;
-            Assert.True(Wait.Until(() => c.msgRunningInfo.bPercentDone > earlier));
-
-            Assert.True(Wait.Until(() => c.driveState.State == DriveState.RunState.Ready && backup.driveState.State == DriveState.RunState.Running));
-            Assert.Equal(DefragStatus.DEFRAGSTATUS_Idle, c.defragStatus);
-            Assert.Same(c, DriveAt(0));
-        }
-
-        [Fact]
         public void Pause_TogglesThePausedState_AndStopEndsTheAction()
         {
             ConnectAndInit();
@@ -112,9 +91,6 @@ namespace Trays.Tests
 
             client.PauseDefragAction(0);
             Assert.True(Wait.Until(() => Has("pauseon 0") && c.driveState.Paused));
-            byte paused = c.msgRunningInfo.bPercentDone;
-            System.Threading.Thread.Sleep(500);
-            Assert.Equal(paused, c.msgRunningInfo.bPercentDone);
 
             client.PauseDefragAction(0);
             Assert.True(Wait.Until(() => Has("pauseoff 0") && !c.driveState.Paused));

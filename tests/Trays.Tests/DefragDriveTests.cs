@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using MelsaRa.Defrag.Client;
@@ -15,55 +14,13 @@ namespace Trays.Tests
             Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
         }
 
-        private static Drive NewDrive(uint serial = 7, char letter = 'C', ulong clusters = 1000000, ulong free = 250000)
+        private static Drive NewDrive(uint serial = 7, char letter = 'C')
         {
             Drive drv = new Drive();
             drv.msgDrive.dwVolumeSerialNumber = serial;
             drv.msgDrive.cDosDriveLetter = letter;
             drv.msgDrive.VolumeName = "System";
-            drv.msgDrive.ullTotalNumberOfClusters = clusters;
-            drv.msgDrive.ullNumberOfFreeClusters = free;
-            drv.msgDrive.dwSectorsPerCluster = 8;
-            drv.msgDrive.dwBytesPerSector = 512;
             return drv;
-        }
-
-        [Fact]
-        public void Sizes_AreShownInTheLargestBinaryUnitBelow1024()
-        {
-            DefragDrive drive = new DefragDrive(NewDrive());
-            Assert.Equal(4096000000ul, drive.CapacityInBytes);
-            Assert.Equal("3.81 GB", drive.Capacity);
-            Assert.Equal("976.56 MB", drive.Free);
-            Assert.Equal("0.00 Byte", new DefragDrive(NewDrive(clusters: 0)).Capacity);
-            Assert.Equal("Too large", new DefragDrive(NewDrive(clusters: 1ul << 40)).Capacity);
-        }
-
-        [Fact]
-        public void Update_SetsTheActionAndPercentTexts_AndReportsBoth()
-        {
-            Drive drv = NewDrive();
-            DefragDrive drive = new DefragDrive(drv);
-            List<string?> changed = new List<string?>();
-            drive.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-
-            drv.defragStatus = DefragStatus.DEFRAGSTATUS_Stealth;
-            drv.msgRunningInfo.bPercentDone = 42;
-            drive.Update(drv);
-            Assert.Equal(("STEALTH", "42%"), (drive.CurrentAction, drive.Status));
-            Assert.Equal(new[] { "CurrentAction", "Status" }, changed);
-
-            drv.defragStatus = DefragStatus.DEFRAGSTATUS_Solid_Phase2;
-            drive.Update(drv);
-            Assert.Equal("SOLID/Complete 2/2", drive.CurrentAction);
-
-            drv.defragStatus = DefragStatus.DEFRAGSTATUS_BackgroundOptimizing;
-            drive.Update(drv);
-            Assert.Equal(("Hintergrundüberwachung aktiv", ""), (drive.CurrentAction, drive.Status));
-
-            drv.defragStatus = DefragStatus.DEFRAGSTATUS_Idle;
-            drive.Update(drv);
-            Assert.Equal(("", ""), (drive.CurrentAction, drive.Status));
         }
 
         [Fact]

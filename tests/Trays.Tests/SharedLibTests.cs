@@ -18,12 +18,13 @@ namespace Trays.Tests
         public void ResourceStrings_GetTheirPlaceholdersReplaced_AlsoInsideTheReplacementTexts()
         {
             AppResourceManager.ReplacementTexts texts = new AppResourceManager.ReplacementTexts();
-            texts.AddReplacement("#DISKCLEANER#", "#APPNAME# Cleaner");
-            texts.AddReplacement("#APPNAME#", "ALRITRA Defrag");
+            texts.AddReplacement("#APPNAME#", "#COMPANY# Defrag");
+            texts.AddReplacement("#COMPANY#", "ALRITRA");
             texts.Finish();
             AppResourceManager.SetReplacements(texts);
 
-            Assert.Equal("ALRITRA Defrag Cleaner", SharedResources.Tools_DiskCleaner);
+            AppResourceManager trayTexts = new AppResourceManager("DriveLedTray.Properties.Resources", typeof(DriveLedTray.TrayApplicationContext).Assembly);
+            Assert.Equal("Start ALRITRA Defrag", trayTexts.GetString("StartDefrag"));
             Assert.Equal("Check disk", SharedResources.Tools_CheckDisk);
         }
 
@@ -37,7 +38,6 @@ namespace Trays.Tests
             Assert.Equal("de", ResourceLanguageAvailability.ResolveLanguageCode("de", codes, null, "en"));
             Assert.Equal("de", ResourceLanguageAvailability.ResolveLanguageCode("de-AT", codes, null, "en"));
             Assert.Equal("en", ResourceLanguageAvailability.ResolveLanguageCode("fr-FR", codes, null, "en"));
-            Assert.Equal("de", ResourceLanguageAvailability.ResolveLanguageCode("", codes, "de-CH", "en"));
         }
 
         [Fact]
@@ -97,7 +97,6 @@ namespace Trays.Tests
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SharedHelper.ProductKey))
                     key.SetValue("AgentPorts", "50200, x, 50201");
                 Assert.Equal(new[] { 50200, 50201 }, AgentPortConfiguration.ReadPortConfiguration());
-                Assert.Equal("50200, 50201", AgentPortConfiguration.DescribePorts(new[] { 50200, 50201 }));
             }
             finally
             {

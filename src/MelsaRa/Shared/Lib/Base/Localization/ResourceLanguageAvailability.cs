@@ -22,12 +22,12 @@ namespace MelsaRa.Shared.Lib.Base.Localization
 
         /// <summary>
         /// The wanted language when it is available, else its parent language ("de" for "de-AT");
-        /// an empty wanted code takes defaultCode, or the system's language when that is null.
-        /// What is not available gives fallbackCode.
+        /// an empty wanted code takes the system's language. What is not available gives
+        /// fallbackCode.
         /// </summary>
         public static string ResolveLanguageCode(string? wantedCode, IEnumerable<string> availableCodes, string? defaultCode, string fallbackCode)
         {
-            string wanted = string.IsNullOrEmpty(wantedCode) ? defaultCode ?? CultureInfo.InstalledUICulture.Name : wantedCode!;
+            string wanted = string.IsNullOrEmpty(wantedCode) ? CultureInfo.InstalledUICulture.Name : wantedCode!;
             foreach (string code in new[] { wanted, wanted.Split('-')[0] })
             {
                 string? found = availableCodes.FirstOrDefault(available => string.Equals(available, code, StringComparison.OrdinalIgnoreCase));

@@ -23,20 +23,15 @@ namespace MelsaRa.Shared.Lib.Base.Logging
         private StreamWriter? writer;
         private string prefix = "";
         private LogLevel level;
-        private bool logReject;
 
         /// <summary>
-        /// Opens the file for appending. deleteOld starts a new file; logReject writes the
-        /// messages below the level too, marked as such.
+        /// Opens the file for appending.
         /// </summary>
         public void Initialize(string file, string prefix, LogLevel level, bool deleteOld, bool logReject, bool autoFlush)
         {
-            if (deleteOld && File.Exists(file))
-                File.Delete(file);
             writer = new StreamWriter(file, true, Encoding.UTF8) { AutoFlush = autoFlush };
             this.prefix = prefix;
             this.level = level;
-            this.logReject = logReject;
         }
 
         public void Start(string productName, string version) => Write("START", productName + " " + version);
@@ -59,8 +54,6 @@ namespace MelsaRa.Shared.Lib.Base.Logging
         {
             if (messageLevel <= level)
                 Write(messageLevel.ToString().ToUpperInvariant(), message);
-            else if (logReject)
-                Write(messageLevel.ToString().ToUpperInvariant(), "(below log level) " + message);
         }
 
         private void Write(string tag, string message)

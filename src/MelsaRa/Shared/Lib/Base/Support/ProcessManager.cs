@@ -26,7 +26,7 @@ namespace MelsaRa.Shared.Lib.Base.Support
             if (!File.Exists(path))
                 return null;
 
-            ProcessStartInfo info = new ProcessStartInfo(path, string.Join(" ", (parameters.Args ?? new string[0]).Where(arg => arg.Length > 0).Select(Quote)));
+            ProcessStartInfo info = new ProcessStartInfo(path, string.Join(" ", (parameters.Args ?? new string[0]).Where(arg => arg.Length > 0)));
             if (parameters.RunAsAdmin)
             {
                 info.UseShellExecute = true;
@@ -45,11 +45,6 @@ namespace MelsaRa.Shared.Lib.Base.Support
             {
                 return null;
             }
-        }
-
-        private static string Quote(string arg)
-        {
-            return arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? arg : "\"" + arg.Replace("\"", "\\\"") + "\"";
         }
     }
 }

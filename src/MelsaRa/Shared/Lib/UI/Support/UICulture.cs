@@ -7,8 +7,8 @@ namespace MelsaRa.Shared.Lib.UI.Support
     {
         /// <summary>
         /// Sets the language of the texts for this thread and the ones started later. Numbers and
-        /// dates follow formatCode, or the language when formatCode is null and
-        /// languageAlsoForFormats is set. An empty or unknown language keeps the system's.
+        /// dates follow the language when languageAlsoForFormats is set. An empty or unknown
+        /// language keeps the system's.
         /// </summary>
         public static void SetCurrentCulture(string? languageCode, string? formatCode = null, bool languageAlsoForFormats = true)
         {
@@ -20,10 +20,9 @@ namespace MelsaRa.Shared.Lib.UI.Support
                 Thread.CurrentThread.CurrentUICulture = language;
                 CultureInfo.DefaultThreadCurrentUICulture = language;
 
-                CultureInfo? format = formatCode != null ? CultureInfo.GetCultureInfo(formatCode)
-                                    : languageAlsoForFormats ? CultureInfo.CreateSpecificCulture(languageCode) : null;
-                if (format != null)
+                if (languageAlsoForFormats)
                 {
+                    CultureInfo format = CultureInfo.CreateSpecificCulture(languageCode);
                     Thread.CurrentThread.CurrentCulture = format;
                     CultureInfo.DefaultThreadCurrentCulture = format;
                 }

@@ -17,8 +17,7 @@ namespace MelsaRa.Shared.Lib.Defrag.Configuration.Settings
         }
 
         /// <summary>
-        /// Writes the language into the file; the file's other values stay. backup keeps the
-        /// former file as .bak.
+        /// Writes the language into the file; the file's other values stay.
         /// </summary>
         public void Save(bool backup)
         {
@@ -26,8 +25,6 @@ namespace MelsaRa.Shared.Lib.Defrag.Configuration.Settings
             Dictionary<string, string> values = KeyValueFile.Read(file);
             if (Language != null)
                 values[BasicUserSettings.LanguageKey] = Language;
-            if (backup && File.Exists(file))
-                File.Copy(file, file + ".bak", true);
             KeyValueFile.Write(file, values);
         }
     }
