@@ -35,9 +35,9 @@ namespace Trays.Tests
 
         /// <summary>
         /// A running stand-in agent with a drive C: (recurring defrag on) and a drive without a
-        /// letter; an action takes the given seconds.
+        /// letter; an action takes 30 s, so that none ends while a test acts on it.
         /// </summary>
-        public static AgentServer StartAgent(int port = 0, double secondsPerAction = 2)
+        public static AgentServer StartAgent(int port = 0)
         {
             string file = Path.GetTempFileName();
             File.WriteAllLines(file, new[]
@@ -45,7 +45,7 @@ namespace Trays.Tests
                 "C;System;NTFS;305419896;1000000;250000;8;512;1;1;1250",
                 "-;Backup;NTFS;2271560481;2000000;1000000;8;512;0;0;3475",
             });
-            AgentServer agent = new AgentServer(file, port, secondsPerAction);
+            AgentServer agent = new AgentServer(file, port, 30);
             agent.Start();
             return agent;
         }
