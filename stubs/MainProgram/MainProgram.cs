@@ -4,6 +4,8 @@
 // beside it.
 using System;
 using System.IO;
+using System.Text;
+using System.Threading;
 
 namespace MainProgram
 {
@@ -14,7 +16,24 @@ namespace MainProgram
             string self = Environment.GetCommandLineArgs()[0];
             string line = $"{DateTime.Now:O} {Path.GetFileName(self)} started with arguments [{string.Join("] [", args)}]";
             Console.WriteLine(line);
-            File.AppendAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(self))!, "started.log"), line + Environment.NewLine);
+            byte[] text = Encoding.UTF8.GetBytes(line + Environment.NewLine);
+            using FileStream log = new FileStream(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(self))!, "started.log"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+            // Programs started at once take turns through a lock on the file's first byte, so that
+            // each line is appended whole.
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    log.Lock(0, 1);
+                    break;
+                }
+                catch (IOException) when (attempt < 100)
+                {
+                    Thread.Sleep(10);
+                }
+            }
+            log.Seek(0, SeekOrigin.End);
+            log.Write(text, 0, text.Length);
             return 0;
         }
     }

@@ -161,7 +161,7 @@ namespace Trays.Tests
         public void PauseAndStop_ActOnTheRunningAction()
         {
             fixture.Ui(() => ((ToolStripMenuItem)Item("Start")).DropDownItems[0].PerformClick());
-            Assert.True(Wait.Until(() => Drives.Any(d => d.driveState.State == DriveState.RunState.Running)));
+            Assert.True(Wait.Until(() => Drives.Any(d => d.driveState.State == DriveState.RunState.Running) && Item("Pause / resume").Enabled));
 
             Click("Pause / resume");
             Assert.True(Wait.Until(() => Drives.All(d => d.driveState.Paused)));
