@@ -11,7 +11,7 @@ namespace DriveLedTray
             NativeMethods.APPBARDATA data = new();
             // cbSize must hold the structure size or SHAppBarMessage rejects the call.
             data.cbSize = (uint)Marshal.SizeOf(data);
-            data.hWnd = NativeMethods.FindWindow("System_TrayWnd", null);
+            data.hWnd = NativeMethods.FindWindow("Shell_TrayWnd", null);
 
             // The taskbar rectangle is written back into data; result is not checked.
             uint result = NativeMethods.SHAppBarMessage(NativeMethods.ABM_GETTASKBARPOS, ref data);

@@ -70,6 +70,8 @@ namespace DriveLedTray
             notifyIcon.Visible = true;
 
             notifyIcon.ContextMenuStrip = new ContextMenuStrip();
+            // With its handle made here, the menu runs the event watchers' calls on this thread.
+            _ = notifyIcon.ContextMenuStrip.Handle;
             Font? baseFont = SystemFonts.MenuFont;
             startDefragFont = new Font(
                 baseFont?.FontFamily ?? FontFamily.GenericSansSerif,
@@ -137,6 +139,8 @@ namespace DriveLedTray
 
             runningInfoWorker.WorkerSupportsCancellation = true;
             runningInfoWorker.DoWork += new DoWorkEventHandler(RunningInfoWorker_DoWork);
+            // An entry queued while the worker was finishing is taken by a new run.
+            runningInfoWorker.RunWorkerCompleted += (e, f) => StartRunningInfoWorker();
 
             notifyIcon.Click += new EventHandler(NotifyIcon_Click);
         }
@@ -253,13 +257,21 @@ namespace DriveLedTray
 
         private void ExitSilentMode()
         {
-            Process.Start(new ProcessStartInfo()
+            try
             {
-                FileName = Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
-                Arguments = "StopSilentMode",
-                UseShellExecute = true,
-                Verb = "runas",
-            });
+                Process.Start(new ProcessStartInfo()
+                {
+                    FileName = Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
+                    Arguments = "StopSilentMode",
+                    UseShellExecute = true,
+                    Verb = "runas",
+                });
+            }
+            catch (Win32Exception)
+            {
+                // The elevation prompt was cancelled: silent mode goes on and the menu stays.
+                return;
+            }
 
             _defragClient?.Connect();
 
@@ -273,13 +285,22 @@ namespace DriveLedTray
         {
             _defragClient?.Disconnect();
 
-            Process.Start(new ProcessStartInfo()
+            try
             {
-                FileName = Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
-                Arguments = "StartSilentMode",
-                UseShellExecute = true,
-                Verb = "runas",
-            });
+                Process.Start(new ProcessStartInfo()
+                {
+                    FileName = Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
+                    Arguments = "StartSilentMode",
+                    UseShellExecute = true,
+                    Verb = "runas",
+                });
+            }
+            catch (Win32Exception)
+            {
+                // The elevation prompt was cancelled: no silent mode, so the client connects again.
+                _defragClient?.Connect();
+                return;
+            }
 
             if (startSilentModeItem != null)
                 startSilentModeItem.Enabled = false;
@@ -449,14 +470,20 @@ namespace DriveLedTray
                     return;
 
             runningInfoQueue.Enqueue(drv);
-            if (!runningInfoWorker.IsBusy)
-                runningInfoWorker.RunWorkerAsync();
+            StartRunningInfoWorker();
 
             if (!DefragDriveList.Any(q => q._srcDrive.Equals(drv)))
             {
                 DefragDrive dd = new DefragDrive(drv);
                 DefragDriveList.Add(dd);
             }
+        }
+
+        private void StartRunningInfoWorker()
+        {
+            lock (runningInfoQueue)
+                if (!runningInfoQueue.IsEmpty && !runningInfoWorker.IsBusy)
+                    runningInfoWorker.RunWorkerAsync();
         }
 
         private void HideDriveLED()
@@ -529,7 +556,7 @@ namespace DriveLedTray
             {
                 if (ShowEvent.WaitOne(500))
                 {
-                    ShowDriveLED();
+                    notifyIcon.ContextMenuStrip.BeginInvoke(new Action(ShowDriveLED));
                     ShowEvent.Reset();
                 }
             }
@@ -541,7 +568,7 @@ namespace DriveLedTray
             {
                 if (HideEvent.WaitOne(500))
                 {
-                    HideDriveLED();
+                    notifyIcon.ContextMenuStrip.BeginInvoke(new Action(HideDriveLED));
                     HideEvent.Reset();
                 }
             }

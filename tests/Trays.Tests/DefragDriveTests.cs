@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using MelsaRa.Defrag.Client;
 using MelsaRa.Defrag.Lib.Logic;
@@ -24,7 +26,7 @@ namespace Trays.Tests
         }
 
         [Fact]
-        public void Drives_AreTheSameByVolumeSerialNumberAlone()
+        public void Drives_AreTheSameByVolumeSerialNumberAlone_AndSortByIt()
         {
             DefragDrive c = new DefragDrive(NewDrive(serial: 7, letter: 'C'));
             DefragDrive sameVolume = new DefragDrive(NewDrive(serial: 7, letter: 'E'));
@@ -35,6 +37,10 @@ namespace Trays.Tests
             Assert.Equal(-1, c.CompareTo(new DefragDrive(other)));
             Assert.Equal(0, c.CompareTo(NewDrive(serial: 7, letter: 'F')));
             Assert.Equal(-1, c.CompareTo(other));
+
+            List<DefragDrive> drives = new List<DefragDrive> { new DefragDrive(other), c };
+            drives.Sort();
+            Assert.Equal(new uint[] { 7, 8 }, drives.Select(d => d.SerialNumber));
         }
 
         [Fact]

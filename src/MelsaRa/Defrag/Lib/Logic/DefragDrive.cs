@@ -180,17 +180,17 @@ namespace MelsaRa.Defrag.Lib.Logic
         }
 
         /// <summary>
-        /// Returns 0 for drives with the same serial number and -1 for every other pair.
+        /// Orders drives by serial number; 0 for drives with the same serial number.
         /// </summary>
         public int CompareTo(DefragDrive? other)
         {
             if (other!.Equals(this))
                 return 0;
-            return -1;
+            return SerialNumber.CompareTo(other.SerialNumber);
         }
 
         /// <summary>
-        /// Compares with a client drive record the same way: 0 for the same serial number, else -1.
+        /// Compares with a client drive record: 0 for the same serial number, else -1.
         /// </summary>
         public int CompareTo(Drive other)
         {

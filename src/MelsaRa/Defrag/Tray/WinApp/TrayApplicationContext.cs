@@ -160,6 +160,7 @@ namespace MelsaRa.Defrag.Tray.WinApp {
             // attached.
             runningInfoWorker.WorkerSupportsCancellation = true;
             runningInfoWorker.DoWork += RunningInfoWorker_DoWork;
+            runningInfoWorker.RunWorkerCompleted += (_, _) => StartRunningInfoWorker();
         }
 
         private ContextMenu BuildContextMenu() {
@@ -423,22 +424,28 @@ namespace MelsaRa.Defrag.Tray.WinApp {
             if (IsDriveHiddenInThisEnvironment(drv))
                 return;
 
-            // Queued for the running-info worker, which drains the queue and
-            // then updates the status window ...
-            runningInfoQueue.Enqueue(drv);
-            // IsBusy is true until the worker returns, so a notification arriving while the worker
-            // drains the queue starts no second run; its entry is still dequeued by that loop, or
-            // stays queued until the next notification starts the worker.
-            if (!runningInfoWorker.IsBusy)
-                runningInfoWorker.RunWorkerAsync();
-
-            // ... and the drive list is kept current under its own lock.
+            // The drive list is kept current under its own lock ...
             lock (_driveListLock) {
                 // Drives are matched by CompareTo, not by reference; a known drive is refreshed
                 // only when the agent delivered a different Drive object.
                 var dfrgDrv = DefragDriveList.FirstOrDefault(q => q.CompareTo(drv) == 0);
                 if (dfrgDrv is null) DefragDriveList.Add(new DefragDrive(drv));
                 else if (!ReferenceEquals(dfrgDrv._srcDrive, drv)) dfrgDrv.Update(drv);
+            }
+
+            // ... and then queued for the running-info worker, which drains the queue and
+            // updates the status window from that list.
+            runningInfoQueue.Enqueue(drv);
+            // IsBusy is true until the worker returns, so a notification arriving while the worker
+            // runs starts no second run; its entry is dequeued by that loop, or by the run that
+            // the worker's completion starts.
+            StartRunningInfoWorker();
+        }
+
+        void StartRunningInfoWorker() {
+            lock (runningInfoQueue) {
+                if (!runningInfoQueue.IsEmpty && !runningInfoWorker.IsBusy)
+                    runningInfoWorker.RunWorkerAsync();
             }
         }
 
