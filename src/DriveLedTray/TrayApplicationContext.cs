@@ -257,19 +257,10 @@ namespace DriveLedTray
 
         private void ExitSilentMode()
         {
-            try
+            if (ProcessManager.StartProcess(Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
+                    new ProcessManager.Parameters() { Args = new string[] { "StopSilentMode" }, RunAsAdmin = true }) == null)
             {
-                Process.Start(new ProcessStartInfo()
-                {
-                    FileName = Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
-                    Arguments = "StopSilentMode",
-                    UseShellExecute = true,
-                    Verb = "runas",
-                });
-            }
-            catch (Win32Exception)
-            {
-                // The elevation prompt was cancelled: silent mode goes on and the menu stays.
+                // The elevation prompt was declined: silent mode goes on and the menu stays.
                 return;
             }
 
@@ -285,19 +276,10 @@ namespace DriveLedTray
         {
             _defragClient?.Disconnect();
 
-            try
+            if (ProcessManager.StartProcess(Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
+                    new ProcessManager.Parameters() { Args = new string[] { "StartSilentMode" }, RunAsAdmin = true }) == null)
             {
-                Process.Start(new ProcessStartInfo()
-                {
-                    FileName = Environment.GetCommandLineArgs()[0].Replace(".dll", ".exe"),
-                    Arguments = "StartSilentMode",
-                    UseShellExecute = true,
-                    Verb = "runas",
-                });
-            }
-            catch (Win32Exception)
-            {
-                // The elevation prompt was cancelled: no silent mode, so the client connects again.
+                // The elevation prompt was declined: no silent mode, so the client connects again.
                 _defragClient?.Connect();
                 return;
             }
