@@ -32,7 +32,7 @@ namespace DriveLedTray
         public NotifyIcon? notifyIcon = new();
         private BackgroundWorker? blinkWorker = new();
         private Icon currentIcon = null!;
-        private ContextMenuStrip? contextMenu = null!;
+        private ContextMenuStrip? contextMenu = null;
 
         // Pens and Brushes allocated once
         private readonly Pen cornerShadowPen = new(Color.FromArgb(255, 106, 106, 106), 1);
@@ -157,7 +157,7 @@ namespace DriveLedTray
 
         private void Exit()
         {
-            (TrayApplicationContext.Current as TrayApplicationContext)?.Exit();
+            TrayApplicationContext.Current?.Exit();
         }
 
         #region drawing
@@ -358,26 +358,21 @@ namespace DriveLedTray
         {
             string strSysBackground = "ImmersiveSystemBackground";
             string strSysBackgroundDarkTheme = "ImmersiveSystemBackgroundDarkTheme";
-            string strSysBackgroundLightTheme = "ImmersiveSystemBackgroundLightTheme";
 
-            // Unmanaged strings passed by pointer to the native lookups; all three are freed after
-            // the color queries.
+            // Unmanaged strings passed by pointer to the native lookups; both are freed after the
+            // color queries.
             IntPtr pStrSysBackground = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(strSysBackground);
             IntPtr pStrDark = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(strSysBackgroundDarkTheme);
-            IntPtr pStrLight = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(strSysBackgroundLightTheme);
 
-            uint strSysBackgroundColorSet = NativeMethods.GetImmersiveUserColorSetPreference(false, false);
-            uint strSysBackgroundColorType = NativeMethods.GetImmersiveColorTypeFromName(pStrSysBackground);
-            uint strDarkColorType = NativeMethods.GetImmersiveColorTypeFromName(pStrDark);
-            uint strLightColorType = NativeMethods.GetImmersiveColorTypeFromName(pStrLight);
+            uint colorSet = NativeMethods.GetImmersiveUserColorSetPreference(false, false);
+            uint backgroundColorType = NativeMethods.GetImmersiveColorTypeFromName(pStrSysBackground);
+            uint darkColorType = NativeMethods.GetImmersiveColorTypeFromName(pStrDark);
 
-            uint backgroundColor = NativeMethods.GetImmersiveColorFromColorSetEx(strSysBackgroundColorSet, strSysBackgroundColorType, false, 0);
-            uint darkColor = NativeMethods.GetImmersiveColorFromColorSetEx(strSysBackgroundColorSet, strDarkColorType, false, 0);
-            uint lightColor = NativeMethods.GetImmersiveColorFromColorSetEx(strSysBackgroundColorSet, strLightColorType, false, 0);
+            uint backgroundColor = NativeMethods.GetImmersiveColorFromColorSetEx(colorSet, backgroundColorType, false, 0);
+            uint darkColor = NativeMethods.GetImmersiveColorFromColorSetEx(colorSet, darkColorType, false, 0);
 
             System.Runtime.InteropServices.Marshal.FreeHGlobal(pStrSysBackground);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(pStrDark);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(pStrLight);
 
             // Dark means the system background matches the dark theme background color.
             return backgroundColor == darkColor;
