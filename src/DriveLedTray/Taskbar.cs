@@ -14,7 +14,7 @@ namespace DriveLedTray
             data.hWnd = NativeMethods.FindWindow("Shell_TrayWnd", null);
 
             // The taskbar rectangle is written back into data; result is not checked.
-            uint result = NativeMethods.SHAppBarMessage(NativeMethods.ABM_GETTASKBARPOS, ref data);
+            NativeMethods.SHAppBarMessage(NativeMethods.ABM_GETTASKBARPOS, ref data);
             return data;
         }
     }

@@ -83,7 +83,6 @@ namespace DriveLedTray
             notifyIcon.ContextMenuStrip.Items.Add(Properties.Resources.ShowStatusWindow, null, (e, f) => ShowStatus());
             notifyIcon.ContextMenuStrip.Items.Add(new ToolStripSeparator());
 
-            // e.g. Enclosing item
             startSubmenu = new ToolStripMenuItem(Properties.Resources.Start);
             startSubmenu.DropDownItems.Add(MelsaRa.Defrag.Shared.Properties.Resources.DefragMethod_STEALTH, null, (e, f) => StartDefragAction(DefragAction.ACTIONSTART_COMPLETE_DEFRAG_STEALTH));
             startSubmenu.DropDownItems.Add(MelsaRa.Defrag.Shared.Properties.Resources.DefragMethod_SPACE, null, (e, f) => StartDefragAction(DefragAction.ACTIONSTART_COMPLETE_DEFRAG_SPACE));
